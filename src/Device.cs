@@ -289,7 +289,7 @@ namespace NeuroCheckPlugin
         /// A failed LiveStart does not end the call; the snap still runs, and its outcome decides
         /// the result.
         /// </summary>
-        public bool DigitizeSynchronous(NcDeviceDriverError errorCode, string errorMessage)
+        public bool DigitizeSynchronous(ref NcDeviceDriverError errorCode, ref string errorMessage)
         {
             if (!ImagingControl.DeviceValid || Lost)
             {
@@ -332,7 +332,7 @@ namespace NeuroCheckPlugin
         /// data must hold ActualDataSize bytes for mono, or 3 × width × height for colour. Every
         /// return path releases the mutex.
         /// </summary>
-        public unsafe bool TransferImage(byte[] data, NcDeviceDriverError errorCode, string errorMessage)
+        public unsafe bool TransferImage(byte[] data, ref NcDeviceDriverError errorCode, ref string errorMessage)
         {
             _transfer.WaitOne();
 
@@ -367,26 +367,27 @@ namespace NeuroCheckPlugin
                     }
                 case NcCameraDeviceColorTypeInfo.NcCameraColor:
                     {
-                        // Colour output is planar, one plane per channel. For 640×480, size is
-                        // 307200 and the planes start at 0, 307200 and 614400.
-                        var size = _buffer.FrameType.Width * _buffer.FrameType.Height;
+                        // Colour output is planar, one plane per channel: red, green, blue. For
+                        // 640×480, size is 307200 and the planes start at 0, 307200 and 614400.
+                        var width = _buffer.FrameType.Width;
+                        var size = width * _buffer.FrameType.Height;
 
                         var start = 0;
-                        var high = 0;
                         var mid = size;
                         var low = 2 * size;
 
-                        // Source bytes are read backwards from offset ActualDataSize. Of each
-                        // triple, the first byte goes to the third plane, the second to the first
-                        // and the third to the second. This reverses pixel order: the last pixel
-                        // in memory lands at index 0 of each plane.
+                        // The source holds B, G, R triples with the bottom row first, so each row
+                        // is taken from the end of the buffer: the top row lands first in each
+                        // plane.
                         while (start < size)
                         {
-                            data[low++] = _buffer.Ptr[_buffer.ActualDataSize - high++];
+                            var high = 3 * (size - width * (start / width + 1) + start % width);
 
-                            data[start++] = _buffer.Ptr[_buffer.ActualDataSize - high++];
+                            data[low++] = _buffer.Ptr[high];
+
+                            data[start++] = _buffer.Ptr[high + 2];
                             
-                            data[mid++] = _buffer.Ptr[_buffer.ActualDataSize - high++];
+                            data[mid++] = _buffer.Ptr[high + 1];
                         }
                         break;
                     }

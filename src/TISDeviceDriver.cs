@@ -34,8 +34,8 @@ namespace NeuroCheckPlugin
         /// Static, so the error state is shared by every caller of the single driver instance; each
         /// public entry point resets it first and GetLastError reads it back.
         /// </summary>
-        public static NcDeviceDriverError LastErrorCode { get; set; }
-        public static string LastErrorMessage { get; set; }
+        public static NcDeviceDriverError LastErrorCode;
+        public static string LastErrorMessage;
 
         /// <summary>
         /// Enumerates the cameras once, at type initialization. Cameras connected later are not
@@ -43,8 +43,7 @@ namespace NeuroCheckPlugin
         /// </summary>
         private TISDeviceDriver()
         {
-            // This control is only used for enumeration and for serial-number lookups in
-            // GetDeviceInfo; each camera gets its own control below.
+            // This control is only used for enumeration; each camera gets its own control below.
             _iciCtrl = new ICImagingControl
             {
                 DeviceListChangedExecutionMode = EventExecutionMode.ThreadedExecution,
@@ -259,13 +258,13 @@ namespace NeuroCheckPlugin
                     return true;
 
                 case NcDeviceControlSelectionCodeInfo.cmdCameraDigDigitizeSynchronous:
-                    // The error code and message are passed by value, so anything the device
-                    // writes to them does not reach LastErrorCode or LastErrorMessage.
-                    return _devices[tempDeviceId].DigitizeSynchronous(LastErrorCode, LastErrorMessage);
+                    // The device writes its error code and message straight into the shared error
+                    // state.
+                    return _devices[tempDeviceId].DigitizeSynchronous(ref LastErrorCode, ref LastErrorMessage);
 
                 case NcDeviceControlSelectionCodeInfo.cmdCameraDigTransferImage:
                     // data must be a byte array supplied by the host as the destination buffer.
-                    return _devices[tempDeviceId].TransferImage((Byte[])data, LastErrorCode, LastErrorMessage);
+                    return _devices[tempDeviceId].TransferImage((Byte[])data, ref LastErrorCode, ref LastErrorMessage);
 
                 case NcDeviceControlSelectionCodeInfo.cmdCameraDeviceBusType:
                     data = NcCameraDeviceBusTypeInfo.VendorSpecificBusType;
@@ -447,10 +446,9 @@ namespace NeuroCheckPlugin
             // matches this name.
             alias = _devices[index].ImagingControl.Device;
             deviceName = _devices[index].ImagingControl.Device;
-            // Indexes the enumeration list, not _devices. The two orders match only while no
-            // device was skipped at startup or lost since, otherwise the serial can belong to
-            // another camera or the index can be out of range.
-            var res = _iciCtrl.Devices[index].GetSerialNumber(out serialNumber);
+            // The serial of the camera this device has open, so it stays right when the
+            // enumeration list drifts from _devices.
+            var res = _devices[index].ImagingControl.DeviceCurrent.GetSerialNumber(out serialNumber);
 
             if (res)
             {
