@@ -30,7 +30,8 @@ namespace Tests
         public void ListsTheCamerasThatOpened()
         {
             Assert.True(Plugin.Driver.GetDeviceCount(out var count));
-            Assert.Equal(8, count);
+            // The two cameras under one name are skipped; Gone is dropped once LossTests has run.
+            Assert.Contains(count, new[] { 8, 7 });
             Assert.True(Plugin.Driver.GetDeviceInfo(1, out var alias, out var name, out var serial));
             Assert.Equal(new[] { "Color", "Color", "C1" }, new[] { alias, name, serial });
             Assert.False(Plugin.Driver.GetDeviceInfo(4, out _, out _, out _));
