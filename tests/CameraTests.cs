@@ -13,17 +13,12 @@ namespace Tests
     /// </summary>
     public class CameraTests
     {
-        private static bool Control(int id, NcDeviceControlSelectionCodeInfo code, object data = null, object dataEx = null)
-        {
-            return Plugin.Control(id, code, ref data, ref dataEx);
-        }
-
         private static byte[] Snap(int id, int size)
         {
-            object buffer = new byte[size], none = null;
-            Assert.True(Plugin.Control(id, cmdCameraDigDigitizeSynchronous, ref none, ref none));
-            Assert.True(Plugin.Control(id, cmdCameraDigTransferImage, ref buffer, ref none));
-            return (byte[])buffer;
+            var buffer = new byte[size];
+            Assert.True(Plugin.Control(id, cmdCameraDigDigitizeSynchronous));
+            Assert.True(Plugin.Control(id, cmdCameraDigTransferImage, buffer));
+            return buffer;
         }
 
         [Fact]
@@ -73,14 +68,14 @@ namespace Tests
         [Fact]
         public void SnapFailuresReachGetLastError()
         {
-            Assert.False(Control(5, cmdCameraDigDigitizeSynchronous));
+            Assert.False(Plugin.Control(5, cmdCameraDigDigitizeSynchronous));
             Assert.Equal(NcDeviceDriverError.NcMemoryError, Plugin.Error(out var message));
             Assert.Contains("timeout", message);
-            Assert.False(Control(3, cmdCameraDigTransferImage, new byte[12]));
+            Assert.False(Plugin.Control(3, cmdCameraDigTransferImage, new byte[12]));
             Assert.Equal(NcDeviceDriverError.NcHardwareNotPresent, Plugin.Error(out message));
             Assert.Equal("Frame buffer is null.", message);
-            Assert.True(Control(3, cmdCameraDigDigitizeSynchronous));
-            Assert.False(Control(3, cmdCameraDigTransferImage, new byte[12]));
+            Assert.True(Plugin.Control(3, cmdCameraDigDigitizeSynchronous));
+            Assert.False(Plugin.Control(3, cmdCameraDigTransferImage, new byte[12]));
             Assert.Equal(NcDeviceDriverError.NcHardwareNotPresent, Plugin.Error(out message));
             Assert.Contains("not supported", message);
         }
@@ -96,20 +91,20 @@ namespace Tests
             Assert.Equal(48.0, Plugin.Get(2, cmdCameraGetPropertyMaximumValue, "Gain 2"));
             Assert.Equal(0.0, Plugin.Get(2, cmdCameraGetPropertyMinimumValue, "Gain 2"));
 
-            Assert.True(Control(2, cmdCameraSetPropertyValue, "Brightness 0", "300"));
-            Assert.True(Control(2, cmdCameraSetPropertyValue, "Gain 2", 2.5));
-            Assert.True(Control(2, cmdCameraSetPropertyValue, "Trigger 3", "true"));
-            Assert.True(Control(2, cmdCameraSetPropertyValue, "Trigger 4", 1));
+            Assert.True(Plugin.Control(2, cmdCameraSetPropertyValue, "Brightness 0", "300"));
+            Assert.True(Plugin.Control(2, cmdCameraSetPropertyValue, "Gain 2", 2.5));
+            Assert.True(Plugin.Control(2, cmdCameraSetPropertyValue, "Trigger 3", "true"));
+            Assert.True(Plugin.Control(2, cmdCameraSetPropertyValue, "Trigger 4", 1));
             Assert.Equal(new object[] { 255, 2.5, true, 1 }, new[] { "Brightness 0", "Gain 2", "Trigger 3", "Trigger 4" }.Select(name => Plugin.Get(2, cmdCameraGetPropertyValue, name)));
         }
 
         [Fact]
         public void ButtonPushesOnlyOnTrue()
         {
-            Assert.True(Control(0, cmdCameraSetPropertyValue, "Brightness 0", 1));
-            Assert.True(Control(0, cmdCameraSetPropertyValue, "Brightness 1", false));
+            Assert.True(Plugin.Control(0, cmdCameraSetPropertyValue, "Brightness 0", 1));
+            Assert.True(Plugin.Control(0, cmdCameraSetPropertyValue, "Brightness 1", false));
             Assert.Equal(1, Plugin.Get(0, cmdCameraGetPropertyValue, "Brightness 0"));
-            Assert.True(Control(0, cmdCameraSetPropertyValue, "Brightness 1", true));
+            Assert.True(Plugin.Control(0, cmdCameraSetPropertyValue, "Brightness 1", true));
             Assert.Equal(35, Plugin.Get(0, cmdCameraGetPropertyValue, "Brightness 0"));
             Assert.Equal(false, Plugin.Get(0, cmdCameraGetPropertyValue, "Brightness 1"));
         }
@@ -117,27 +112,27 @@ namespace Tests
         [Fact]
         public void StateStringSetsTheCameraBack()
         {
-            Assert.True(Control(1, cmdCameraSetPropertyValue, "Gain 2", 7));
+            Assert.True(Plugin.Control(1, cmdCameraSetPropertyValue, "Gain 2", 7));
             var state = Plugin.Get(1, cmdGetParameter);
-            Assert.True(Control(1, cmdCameraSetPropertyValue, "Gain 2", 9));
-            Assert.True(Control(1, cmdSetParameter, state));
+            Assert.True(Plugin.Control(1, cmdCameraSetPropertyValue, "Gain 2", 9));
+            Assert.True(Plugin.Control(1, cmdSetParameter, state));
             Assert.Equal(7.0, Plugin.Get(1, cmdCameraGetPropertyValue, "Gain 2"));
-            Assert.True(Control(1, cmdSetParameter, ""));
+            Assert.True(Plugin.Control(1, cmdSetParameter, ""));
         }
 
         [Fact]
         public void ExportsAndImportsASettingsFile()
         {
             var file = Path.Combine(Plugin.Folder, "settings.xml");
-            Assert.True(Control(3, cmdCameraSetPropertyValue, "Gain 2", 3));
-            Assert.True(Control(3, cmdExportSettingsFile, file));
-            Assert.True(Control(3, cmdCameraSetPropertyValue, "Gain 2", 4));
-            Assert.True(Control(3, cmdImportSettingsFile, file));
+            Assert.True(Plugin.Control(3, cmdCameraSetPropertyValue, "Gain 2", 3));
+            Assert.True(Plugin.Control(3, cmdExportSettingsFile, file));
+            Assert.True(Plugin.Control(3, cmdCameraSetPropertyValue, "Gain 2", 4));
+            Assert.True(Plugin.Control(3, cmdImportSettingsFile, file));
             Assert.Equal(3.0, Plugin.Get(3, cmdCameraGetPropertyValue, "Gain 2"));
 
-            Assert.False(Control(3, cmdExportSettingsFile, Path.Combine(Plugin.Folder, "none", "settings.xml")));
+            Assert.False(Plugin.Control(3, cmdExportSettingsFile, Path.Combine(Plugin.Folder, "none", "settings.xml")));
             Assert.Equal((NcDeviceDriverError)(-10007), Plugin.Error(out _));
-            Assert.False(Control(3, cmdImportSettingsFile, Path.Combine(Plugin.Folder, "none.xml")));
+            Assert.False(Plugin.Control(3, cmdImportSettingsFile, Path.Combine(Plugin.Folder, "none.xml")));
             Assert.Equal((NcDeviceDriverError)(-10006), Plugin.Error(out _));
         }
 
@@ -151,16 +146,16 @@ namespace Tests
             Assert.Equal(1, Plugin.Get(2, cmdCameraDeviceFramesPerTrigger));
             Assert.Equal(2, Plugin.Get(2, cmdCameraDeviceWidth));
             Assert.Equal(2, Plugin.Get(2, cmdCameraDeviceHeight));
-            Assert.False(Control(2, cmdCameraDeviceIsInterlaced));
-            Assert.True(Control(2, cmdCameraDigIsMappingSupported));
-            Assert.True(Control(2, cmdCameraDigitizingStrategy));
+            Assert.False(Plugin.Control(2, cmdCameraDeviceIsInterlaced));
+            Assert.True(Plugin.Control(2, cmdCameraDigIsMappingSupported));
+            Assert.True(Plugin.Control(2, cmdCameraDigitizingStrategy));
             Assert.Equal("", Plugin.Get(2, cmdDeviceReset));
-            Assert.True(Control(2, cmdDisconnect));
-            Assert.True(Control(2, cmdCameraSetup));
-            Assert.False(Control(2, cmdCameraGetState));
-            Assert.All(new[] { cmdCameraGetStream, cmdCameraGetFrame, cmdCameraRestartStream, cmdCameraStopStream, cmdCameraSetupStream }, code => Assert.False(Control(2, code)));
+            Assert.True(Plugin.Control(2, cmdDisconnect));
+            Assert.True(Plugin.Control(2, cmdCameraSetup));
+            Assert.False(Plugin.Control(2, cmdCameraGetState));
+            Assert.All(new[] { cmdCameraGetStream, cmdCameraGetFrame, cmdCameraRestartStream, cmdCameraStopStream, cmdCameraSetupStream }, code => Assert.False(Plugin.Control(2, code)));
             Assert.Equal(NcDeviceDriverError.NoError, Plugin.Error(out _));
-            Assert.False(Control(2, (NcDeviceControlSelectionCodeInfo)999));
+            Assert.False(Plugin.Control(2, (NcDeviceControlSelectionCodeInfo)999));
             Assert.Equal(NcDeviceDriverError.UnknownParameter, Plugin.Error(out _));
         }
     }

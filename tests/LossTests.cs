@@ -38,8 +38,7 @@ namespace Tests
 
         private static bool Digitize(int id)
         {
-            object none = null;
-            return Plugin.Control(id, cmdCameraDigDigitizeSynchronous, ref none, ref none);
+            return Plugin.Control(id, cmdCameraDigDigitizeSynchronous);
         }
 
         [Fact]

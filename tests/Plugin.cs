@@ -71,7 +71,10 @@ namespace Tests
             return ((Dictionary<int, Device>)typeof(TISDeviceDriver).GetField("_devices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Driver))[id];
         }
 
-        public static bool Control(int id, NcDeviceControlSelectionCodeInfo code, ref object data, ref object dataEx)
+        /// <summary>
+        /// ControlDevice with its arguments by value: a buffer it fills is the caller's own array.
+        /// </summary>
+        public static bool Control(int id, NcDeviceControlSelectionCodeInfo code, object data = null, object dataEx = null)
         {
             return Driver.ControlDevice(id, code, ref data, ref dataEx);
         }

@@ -34,8 +34,7 @@ namespace Tests
                 settings.Close();
             }
 
-            object none = null, gain = "Gain 2", five = 5.0;
-            Plugin.Control(0, cmdCameraSetPropertyValue, ref gain, ref five);
+            Plugin.Control(0, cmdCameraSetPropertyValue, "Gain 2", 5.0);
             Application.Idle += Use;
             Assert.True(Plugin.Driver.ShowDevicePropertyDialog(0, 0, out _));
             Assert.Equal(NcDeviceDriverError.NoError, Plugin.Error(out _));
@@ -43,7 +42,7 @@ namespace Tests
             Assert.Equal(77, Plugin.Get(0, cmdCameraGetPropertyValue, "Brightness 0"));
             Assert.Equal(5.0, Plugin.Get(0, cmdCameraGetPropertyValue, "Gain 2"));
             Assert.Equal("5", gainCell);
-            Assert.True(Plugin.Control(0, cmdCameraDigDigitizeSynchronous, ref none, ref none));
+            Assert.True(Plugin.Control(0, cmdCameraDigDigitizeSynchronous));
         }
     }
 }
