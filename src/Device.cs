@@ -196,6 +196,8 @@ namespace NeuroCheckPlugin
                         ImagingControl.Device = device;
 
                         Lost = false;
+
+                        _ticks = 0;
                     }
                     catch
                     {
@@ -330,7 +332,7 @@ namespace NeuroCheckPlugin
 
         /// <summary>
         /// data must hold ActualDataSize bytes for mono, or 3 × width × height for colour. Every
-        /// return path releases the mutex.
+        /// return path, and a copy that throws, releases the mutex.
         /// </summary>
         public unsafe bool TransferImage(byte[] data, ref NcDeviceDriverError errorCode, ref string errorMessage)
         {
@@ -358,49 +360,58 @@ namespace NeuroCheckPlugin
                 return false;
             }
 
-            switch (ColorTypeInfo)
+            try
             {
-                case NcCameraDeviceColorTypeInfo.NcCameraMono:
-                    {
-                        Marshal.Copy(_buffer.GetIntPtr(), data, 0, _buffer.ActualDataSize);
-                        break;
-                    }
-                case NcCameraDeviceColorTypeInfo.NcCameraColor:
-                    {
-                        // Colour output is planar, one plane per channel: red, green, blue. For
-                        // 640×480, size is 307200 and the planes start at 0, 307200 and 614400.
-                        var width = _buffer.FrameType.Width;
-                        var size = width * _buffer.FrameType.Height;
-
-                        var start = 0;
-                        var mid = size;
-                        var low = 2 * size;
-
-                        // The source holds B, G, R triples with the bottom row first, so each row
-                        // is taken from the end of the buffer: the top row lands first in each
-                        // plane.
-                        while (start < size)
+                switch (ColorTypeInfo)
+                {
+                    case NcCameraDeviceColorTypeInfo.NcCameraMono:
                         {
-                            var high = 3 * (size - width * (start / width + 1) + start % width);
-
-                            data[low++] = _buffer.Ptr[high];
-
-                            data[start++] = _buffer.Ptr[high + 2];
-                            
-                            data[mid++] = _buffer.Ptr[high + 1];
+                            Marshal.Copy(_buffer.GetIntPtr(), data, 0, _buffer.ActualDataSize);
+                            break;
                         }
-                        break;
-                    }
-                default:
-                    {
-                        errorCode = NcDeviceDriverError.NcHardwareNotPresent;
+                    case NcCameraDeviceColorTypeInfo.NcCameraColor:
+                        {
+                            // Colour output is planar, one plane per channel: red, green, blue. For
+                            // 640×480, size is 307200 and the planes start at 0, 307200 and 614400.
+                            var width = _buffer.FrameType.Width;
+                            var size = width * _buffer.FrameType.Height;
 
-                        errorMessage = "Failed to transfer the image." + Environment.NewLine + "The pixel format of " + ImagingControl.Device + " is not supported.";
+                            var start = 0;
+                            var mid = size;
+                            var low = 2 * size;
 
-                        _transfer.ReleaseMutex();
+                            // The source holds B, G, R triples with the bottom row first, so each row
+                            // is taken from the end of the buffer: the top row lands first in each
+                            // plane.
+                            while (start < size)
+                            {
+                                var high = 3 * (size - width * (start / width + 1) + start % width);
 
-                        return false;
-                    }
+                                data[low++] = _buffer.Ptr[high];
+
+                                data[start++] = _buffer.Ptr[high + 2];
+                            
+                                data[mid++] = _buffer.Ptr[high + 1];
+                            }
+                            break;
+                        }
+                    default:
+                        {
+                            errorCode = NcDeviceDriverError.NcHardwareNotPresent;
+
+                            errorMessage = "Failed to transfer the image." + Environment.NewLine + "The pixel format of " + ImagingControl.Device + " is not supported.";
+
+                            _transfer.ReleaseMutex();
+
+                            return false;
+                        }
+                }
+            }
+            catch
+            {
+                _transfer.ReleaseMutex();
+
+                throw;
             }
 
             _transfer.ReleaseMutex();

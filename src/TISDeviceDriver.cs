@@ -1,6 +1,7 @@
 namespace NeuroCheckPlugin
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;
@@ -13,11 +14,11 @@ namespace NeuroCheckPlugin
         #region private member
 
         /// <summary>
-        /// Keys are the consecutive indices assigned in the constructor, and the host uses them
-        /// both as device index and as temp device id. Entries are removed on connection loss and
-        /// never re-added, so after a loss the keys may have gaps.
+        /// Keys are the consecutive indices assigned in the constructor, and the host uses them as
+        /// temp device id. Entries are removed on connection loss, from a worker thread, and never
+        /// re-added, so after a loss the keys may have gaps: a device index is a position.
         /// </summary>
-        private readonly Dictionary<int, Device>    _devices = new Dictionary<int, Device>();
+        private readonly ConcurrentDictionary<int, Device> _devices = new ConcurrentDictionary<int, Device>();
         /// <summary>
         /// Built once by the static constructor; every CreateInstance call hands out this same
         /// object, so devices and host callbacks are shared by all callers.
@@ -73,10 +74,10 @@ namespace NeuroCheckPlugin
 
                     var eachDev = new Device(ctrl);
                     eachDev.LostConnection += Dev_LostConnection;
-                    _devices.Add(cnt, eachDev);
+                    _devices.TryAdd(cnt, eachDev);
                     cnt++;
                 }
-                catch (Exception) { }
+                catch (Exception) { ctrl.Dispose(); }
             }
         }
 
@@ -90,7 +91,7 @@ namespace NeuroCheckPlugin
             {
                 // Single throws if the sender is not in the dictionary, for example when a second
                 // lost event arrives for a device that was already removed.
-                _devices.Remove(_devices.Single(chk => chk.Value == sender).Key);
+                _devices.TryRemove(_devices.Single(chk => chk.Value == sender).Key, out _);
             }
 
             // Both host interfaces must have been supplied through ControlDriver
@@ -444,11 +445,11 @@ namespace NeuroCheckPlugin
 
             // Alias and product name are both the device name, so OpenDevice's alias lookup
             // matches this name.
-            alias = _devices[index].ImagingControl.Device;
-            deviceName = _devices[index].ImagingControl.Device;
+            alias = _devices.Values.ElementAt(index).ImagingControl.Device;
+            deviceName = _devices.Values.ElementAt(index).ImagingControl.Device;
             // The serial of the camera this device has open, so it stays right when the
             // enumeration list drifts from _devices.
-            var res = _devices[index].ImagingControl.DeviceCurrent.GetSerialNumber(out serialNumber);
+            var res = _devices.Values.ElementAt(index).ImagingControl.DeviceCurrent.GetSerialNumber(out serialNumber);
 
             if (res)
             {
@@ -456,7 +457,7 @@ namespace NeuroCheckPlugin
                 return res;
             }
             LastErrorCode = (NcDeviceDriverError)(-10000);
-            LastErrorMessage = $"Could not get serial number from device {_devices[index].ImagingControl.Device}.";
+            LastErrorMessage = $"Could not get serial number from device {_devices.Values.ElementAt(index).ImagingControl.Device}.";
 
             return res;
         }
@@ -518,7 +519,7 @@ namespace NeuroCheckPlugin
             // Live mode is stopped while the settings dialog is open and restarted afterwards,
             // even if it was not running before.
             _devices[tempDeviceId].ImagingControl.LiveStop();
-            var dlg = new Settings(_devices[tempDeviceId]);
+            using var dlg = new Settings(_devices[tempDeviceId]);
             dlg.ShowDialog();
 
             // The dialog result is ignored, so cancelling is never reported to the host.
@@ -559,7 +560,7 @@ namespace NeuroCheckPlugin
         {
             LastErrorCode = NcDeviceDriverError.NoError;
             LastErrorMessage = string.Empty;
-            About about = new About();
+            using About about = new About();
             about.ShowDialog();
         }
 

@@ -345,7 +345,7 @@ namespace TIS.Imaging
     /// second, and DeviceLost is raised once, from that worker thread, when the camera's line has left
     /// it.
     /// </summary>
-    public class ICImagingControl
+    public class ICImagingControl : IDisposable
     {
         private Device _device;
         private Timer _watch;
@@ -497,6 +497,11 @@ namespace TIS.Imaging
         public void LoadDeviceStateFromFile(string path, bool openDevice)
         {
             LoadDeviceState(File.ReadAllText(path), openDevice);
+        }
+
+        public void Dispose()
+        {
+            _watch?.Dispose();
         }
 
         private void CheckDevice(object state)

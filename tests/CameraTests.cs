@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using NeuroCheck.BaseTypes.DeviceDriver;
 using Xunit;
 using static NeuroCheck.BaseTypes.DeviceDriver.NcDeviceControlSelectionCodeInfo;
@@ -56,6 +57,12 @@ namespace Tests
         {
             Assert.Equal(NcCameraDeviceColorTypeInfo.NcCameraMono, Plugin.Get(0, cmdCameraDeviceColorType));
             Assert.Equal(new byte[] { 10, 20, 30, 40, 50, 60 }, Snap(0, 6));
+
+            // A buffer too small throws, and leaves the transfer free for another thread.
+            Assert.ThrowsAny<ArgumentException>(() => Plugin.Control(0, cmdCameraDigTransferImage, new byte[5]));
+            var other = new Thread(() => Plugin.Control(0, cmdCameraDigTransferImage, new byte[6])) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000));
         }
 
         [Fact]

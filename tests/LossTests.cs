@@ -58,17 +58,27 @@ namespace Tests
             Assert.Equal(NcDeviceDriverError.DeviceCouldNotBeOpend, Plugin.Error(out var message));
             Assert.Equal("Device is lost.", message);
             Assert.Equal(new[] { "Lost connection to Gone", "DeviceRemoved Gone", "Lost device Gone" }, _told);
+            Assert.True(Plugin.Driver.GetDeviceInfo(6, out _, out _, out var serial));
+            Assert.Equal("R1", serial);
         }
 
         [Fact]
         public void CameraBackInTimeUnderAnotherNameIsReopenedBySerial()
         {
-            Plugin.DeviceOf(7).RecoveryInterval = 50;
+            var device = Plugin.DeviceOf(7);
+            device.RecoveryInterval = 50;
+            device.RecoveryTicks = 2;
             Plugin.WriteCameras(Plugin.Cameras.Where(line => !line.StartsWith("Back") && !line.StartsWith("Gone")).Concat(new[] { "Back again;R1;MONO;mono.pgm" }));
 
             WaitFor(() => Plugin.Driver.OpenDevice("Back again", out _));
             Assert.True(Plugin.Driver.OpenDevice("Back again", out var id));
             Assert.Equal(7, id);
+            Assert.True(Digitize(7));
+
+            // A later loss gets all its retries again.
+            Plugin.WriteCameras(Plugin.Cameras.Where(line => !line.StartsWith("Back") && !line.StartsWith("Gone")).Concat(new[] { "Back once more;R1;MONO;mono.pgm" }));
+            WaitFor(() => Plugin.Driver.OpenDevice("Back once more", out _));
+            Thread.Sleep(200);
             Assert.True(Digitize(7));
             Assert.Empty(_told);
         }

@@ -68,7 +68,7 @@ namespace Tests
 
         public static Device DeviceOf(int id)
         {
-            return ((Dictionary<int, Device>)typeof(TISDeviceDriver).GetField("_devices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Driver))[id];
+            return ((IDictionary<int, Device>)typeof(TISDeviceDriver).GetField("_devices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Driver))[id];
         }
 
         /// <summary>
