@@ -445,11 +445,12 @@ namespace NeuroCheckPlugin
 
             // Alias and product name are both the device name, so OpenDevice's alias lookup
             // matches this name.
-            alias = _devices.Values.ElementAt(index).ImagingControl.Device;
-            deviceName = _devices.Values.ElementAt(index).ImagingControl.Device;
+            var device = _devices.Values.ElementAt(index);
+            alias = device.ImagingControl.Device;
+            deviceName = device.ImagingControl.Device;
             // The serial of the camera this device has open, so it stays right when the
             // enumeration list drifts from _devices.
-            var res = _devices.Values.ElementAt(index).ImagingControl.DeviceCurrent.GetSerialNumber(out serialNumber);
+            var res = device.ImagingControl.DeviceCurrent.GetSerialNumber(out serialNumber);
 
             if (res)
             {
@@ -457,7 +458,7 @@ namespace NeuroCheckPlugin
                 return res;
             }
             LastErrorCode = (NcDeviceDriverError)(-10000);
-            LastErrorMessage = $"Could not get serial number from device {_devices.Values.ElementAt(index).ImagingControl.Device}.";
+            LastErrorMessage = $"Could not get serial number from device {device.ImagingControl.Device}.";
 
             return res;
         }
