@@ -424,23 +424,23 @@ namespace NeuroCheckPlugin
             // An unknown name throws KeyNotFoundException. A button always reads as false.
             var prop = Properties[name];
 
-            if (prop is VCDAbsoluteValueProperty vcdOsv)
+            if (prop is VCDAbsoluteValueProperty vcdAbsolute)
             {
-                return vcdOsv.Value;
+                return vcdAbsolute.Value;
             }
-            else if (prop is VCDMapStringsProperty vcdS)
+            else if (prop is VCDMapStringsProperty vcdString)
             {
-                return vcdS.Value;
+                return vcdString.Value;
             }
-            else if (prop is VCDSwitchProperty vcdo)
+            else if (prop is VCDSwitchProperty vcdSwitch)
             {
-                return vcdo.Switch;
+                return vcdSwitch.Switch;
             }
-            else if (prop is VCDRangeProperty vcdoS)
+            else if (prop is VCDRangeProperty vcdRange)
             {
-                return vcdoS.Value;
+                return vcdRange.Value;
             }
-            else if (prop is VCDButtonProperty vcdr)
+            else if (prop is VCDButtonProperty)
             {
                 return false;
             }
@@ -458,9 +458,9 @@ namespace NeuroCheckPlugin
             // since the provider is null.
             var cvt = value as IConvertible;
 
-            if (prop is VCDAbsoluteValueProperty vcdRaw)
+            if (prop is VCDAbsoluteValueProperty vcdAbsolute)
             {
-                vcdRaw.Value = cvt.ToDouble(null);
+                vcdAbsolute.Value = cvt.ToDouble(null);
             }
             if (prop is VCDMapStringsProperty vcdString)
             {
@@ -526,9 +526,9 @@ namespace NeuroCheckPlugin
         {
             foreach (var inter in element)
             {
-                if (inter is VCDAbsoluteValueProperty vcdRaw)
+                if (inter is VCDAbsoluteValueProperty vcdAbsolute)
                 {
-                    yield return vcdRaw;
+                    yield return vcdAbsolute;
                     continue;
                 }
                 if (inter is VCDMapStringsProperty vcdString)
