@@ -376,22 +376,22 @@ namespace NeuroCheckPlugin
                             var width = _buffer.FrameType.Width;
                             var size = width * _buffer.FrameType.Height;
 
-                            var start = 0;
-                            var mid = size;
-                            var low = 2 * size;
+                            var red = 0;
+                            var green = size;
+                            var blue = 2 * size;
 
                             // The source holds B, G, R triples with the bottom row first, so each row
                             // is taken from the end of the buffer: the top row lands first in each
                             // plane.
-                            while (start < size)
+                            while (red < size)
                             {
-                                var high = 3 * (size - width * (start / width + 1) + start % width);
+                                var source = 3 * (size - width * (red / width + 1) + red % width);
 
-                                data[low++] = _buffer.Ptr[high];
+                                data[blue++] = _buffer.Ptr[source];
 
-                                data[start++] = _buffer.Ptr[high + 2];
+                                data[red++] = _buffer.Ptr[source + 2];
                             
-                                data[mid++] = _buffer.Ptr[high + 1];
+                                data[green++] = _buffer.Ptr[source + 1];
                             }
                             break;
                         }
