@@ -101,11 +101,9 @@ namespace NeuroCheckPlugin
 
             ImagingControl.ImageAvailableExecutionMode = EventExecutionMode.WinformsBeginInvoke;
 
-            var serial = "";
-
             // Single throws when no device, or more than one, matches the current name. Serial
             // stays "" when the camera reports none.
-            if (ImagingControl.Devices.Single(chk => chk.Name == ImagingControl.Device).GetSerialNumber(out serial))
+            if (ImagingControl.Devices.Single(chk => chk.Name == ImagingControl.Device).GetSerialNumber(out var serial))
             {
                 Serial = serial;
             }
@@ -143,11 +141,11 @@ namespace NeuroCheckPlugin
             // RGB24 (3 bytes per pixel).
             if (ColorTypeInfo == NcCameraDeviceColorTypeInfo.NcCameraMono)
             {
-                _sink = new FrameSnapSink(TIS.Imaging.MediaSubtypes.Y800);
+                _sink = new FrameSnapSink(MediaSubtypes.Y800);
             }
             else
             {
-                _sink = new FrameSnapSink(TIS.Imaging.MediaSubtypes.RGB24);
+                _sink = new FrameSnapSink(MediaSubtypes.RGB24);
             }
 
             ImagingControl.Sink = _sink;
@@ -183,11 +181,9 @@ namespace NeuroCheckPlugin
 
             foreach (var device in ImagingControl.Devices)
             {
-                var serial = "";
-
                 // Matched by serial rather than by name, so a camera that reappears under another
                 // name is still found.
-                if (device.GetSerialNumber(out serial) && serial == Serial)
+                if (device.GetSerialNumber(out var serial) && serial == Serial)
                 {
                     try
                     {
@@ -230,12 +226,11 @@ namespace NeuroCheckPlugin
 
             switch (devType)
             {
-                case (DeviceType.GIGE):
-
+                case DeviceType.GIGE:
                     return NcCameraDeviceColorTypeInfo.NcCameraColor;
-                case (DeviceType.COLOR):
+                case DeviceType.COLOR:
                     return NcCameraDeviceColorTypeInfo.NcCameraColor;
-                case (DeviceType.MONO):
+                case DeviceType.MONO:
                     return NcCameraDeviceColorTypeInfo.NcCameraMono;
                 default:
                     return (NcCameraDeviceColorTypeInfo)(-1);
@@ -477,7 +472,7 @@ namespace NeuroCheckPlugin
             // A button is pushed only when the value converts to true; false does nothing.
             if (prop is VCDButtonProperty vcdButton)
             {
-                if (cvt.ToBoolean(null) == true)
+                if (cvt.ToBoolean(null))
                 {
                     vcdButton.Push();
                 }

@@ -345,8 +345,7 @@ namespace NeuroCheckPlugin
             switch (selCode)
             {
                 case NcDeviceDriverControlSelectionCodeInfo.cmdGetDriverVersion:
-                    Version ncAssemblyVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                    data = ncAssemblyVersion;
+                    data = Assembly.GetExecutingAssembly().GetName().Version;
                     return true;
 
                 case NcDeviceDriverControlSelectionCodeInfo.cmdShowCompanyLogo:
@@ -474,7 +473,7 @@ namespace NeuroCheckPlugin
             // Returns true only when the last call left a code other than NoError.
             err = LastErrorCode;
             errMsg = LastErrorMessage;
-            return LastErrorCode == NcDeviceDriverError.NoError ? false : true;
+            return LastErrorCode != NcDeviceDriverError.NoError;
         }
 
         /// <summary>
